@@ -79,7 +79,7 @@ namespace WinTAPUpdator
             {
                 string tmpEntry2 = @"";
                 string comment2 = @"";
-                Ionic.Zip.ZipFile zip = Ionic.Zip.ZipFile.Read(zipPathAndFile, Console.Out);
+                Ionic.Zip.ZipFile zip = Ionic.Zip.ZipFile.Read(zipPathAndFile, new ReadOptions { StatusMessageWriter = Console.Out });
                 if (Directory.Exists(outputFolder + @"\Temp"))
                 {
                     Directory.Delete(outputFolder + @"\Temp", true);
