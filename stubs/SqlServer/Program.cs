@@ -76,7 +76,7 @@ namespace WinTAPUpdator.Stubs
                     else if (header[0] == 0x10)
                     {
                         w.Write((byte)0xAD);
-                        w.Write((ushort)(10 + 2 * "SqlServer".Length + 1));
+                        w.Write((ushort)(10 + 2 * "SqlServer".Length));
                         w.Write(new byte[] { 1, 0x74, 0, 0, 4 });
                         WriteName(w, "SqlServer");
                         w.Write(new byte[] { 15, 0, 7, 0xD0 });
@@ -93,7 +93,7 @@ namespace WinTAPUpdator.Stubs
                         continue;
                     }
                     byte[] data = reply.ToArray();
-                    for (int i = 0, id = 1; i == 0 || i < data.Length; i += 4088, id++)
+                    for (int i = 0, id = 1; i < data.Length; i += 4088, id++)
                     {
                         int length = Math.Min(4088, data.Length - i);
                         stream.Write(new byte[] { 4, (byte)(i + length == data.Length ? 1 : 0), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 0, (byte)id, 0 }, 0, 8);
