@@ -25,19 +25,23 @@ namespace WinTAPUpdator
                 ReadFileLogin();
                 string exepath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 string cnn = @"Data Source=" + IpServer + @"\" + (TypeSql == 2 ? "wintapsql" : "wintapsqlexpress") + ";Initial Catalog=master;User ID=YOUR_USER;Password=YOUR_PASSWORD;";
-                SqlConnection cnn0 = new SqlConnection(cnn);
+                using SqlConnection cnn0 = new SqlConnection(cnn);
                 SqlCommand cmm2 = new SqlCommand();
                 cmm2.CommandText = @"select * from UpdateWin";
                 cmm2.CommandTimeout = 3200;
                 cmm2.Connection = cnn0;
                 cnn0.Open();
-                SqlDataReader sdr = cmm2.ExecuteReader(CommandBehavior.CloseConnection);
+                using SqlDataReader sdr = cmm2.ExecuteReader(CommandBehavior.CloseConnection);
                 if (sdr.Read())
                 {
                     File.WriteAllBytes(exepath + @"\wintap.zip", (byte[])sdr["fi"]);
                     sdr.Close();
                     cnn0.Close();
                     string fileName = UnZipFiles(exepath + @"\wintap.zip", exepath, false);
+                    if (fileName == "")
+                    {
+                        return;
+                    }
                     Console.WriteLine("complate unzip File");
                     string[] fileList = Directory.GetFiles(exepath + @"\Temp\" + Path.GetDirectoryName(fileName));
                     string[] floderList = Directory.GetDirectories(exepath + @"\Temp\" + Path.GetDirectoryName(fileName));
@@ -79,7 +83,7 @@ namespace WinTAPUpdator
             {
                 string tmpEntry2 = @"";
                 string comment2 = @"";
-                Ionic.Zip.ZipFile zip = Ionic.Zip.ZipFile.Read(zipPathAndFile, new ReadOptions { StatusMessageWriter = Console.Out });
+                using Ionic.Zip.ZipFile zip = Ionic.Zip.ZipFile.Read(zipPathAndFile, new ReadOptions { StatusMessageWriter = Console.Out });
                 if (Directory.Exists(outputFolder + @"\Temp"))
                 {
                     Directory.Delete(outputFolder + @"\Temp", true);
@@ -101,7 +105,7 @@ namespace WinTAPUpdator
                     return tmpEntry;
                 }
             }
-            catch (ICSharpCode.SharpZipLib.Zip.ZipException ex)
+            catch (ZipException ex)
             {
                 Console.WriteLine(ex.Message);
                 Console.ReadKey();
