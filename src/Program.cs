@@ -81,8 +81,6 @@ namespace WinTAPUpdator
         {
             try
             {
-                string tmpEntry2 = @"";
-                string comment2 = @"";
                 using Ionic.Zip.ZipFile zip = Ionic.Zip.ZipFile.Read(zipPathAndFile, new ReadOptions { StatusMessageWriter = Console.Out });
                 if (Directory.Exists(outputFolder + @"\Temp"))
                 {
@@ -100,9 +98,7 @@ namespace WinTAPUpdator
                 zip.ExtractAll(outputFolder + @"\Temp");
                 if (zip.Entries.Count > 0)
                 {
-                    string tmpEntry = zip.Entries.First().FileName;
-                    comment2 = zip.Comment;
-                    return tmpEntry;
+                    return zip.Entries.First().FileName;
                 }
             }
             catch (ZipException ex)
@@ -116,10 +112,6 @@ namespace WinTAPUpdator
                 Console.WriteLine(ex.Message);
                 Console.ReadKey();
                 return "";
-            }
-            finally
-            {
-
             }
 
             return "";
