@@ -23,7 +23,7 @@ namespace WinTAPUpdator
             {
                 System.Threading.Thread.Sleep(10000);
                 ReadFileLogin();
-                string exepath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                string exepath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 string cnn = @"Data Source=" + IpServer + @"\" + (TypeSql == 2 ? "wintapsql" : "wintapsqlexpress") + ";Initial Catalog=master;User ID=YOUR_USER;Password=YOUR_PASSWORD;";
                 using SqlConnection cnn0 = new SqlConnection(cnn);
                 SqlCommand cmm2 = new SqlCommand();
@@ -81,7 +81,7 @@ namespace WinTAPUpdator
         {
             try
             {
-                using Ionic.Zip.ZipFile zip = Ionic.Zip.ZipFile.Read(zipPathAndFile, new ReadOptions { StatusMessageWriter = Console.Out });
+                using ZipFile zip = ZipFile.Read(zipPathAndFile, new ReadOptions { StatusMessageWriter = Console.Out });
                 if (Directory.Exists(outputFolder + @"\Temp"))
                 {
                     Directory.Delete(outputFolder + @"\Temp", true);
@@ -121,11 +121,11 @@ namespace WinTAPUpdator
         {
             try
             {
-                string exepath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                string exepath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 if (File.Exists(exepath + @"\Login.xml"))
                 {
                     ClassLogin2 clas;
-                    using (FileStream stream = System.IO.File.OpenRead(exepath + @"\Login.xml"))
+                    using (FileStream stream = File.OpenRead(exepath + @"\Login.xml"))
                     {
                         XmlSerializer serializer = new XmlSerializer(typeof(ClassLogin2));
                         clas = serializer.Deserialize(stream) as ClassLogin2;
