@@ -24,19 +24,19 @@ namespace WinTAPUpdator
                 System.Threading.Thread.Sleep(10000);
                 ReadFileLogin();
                 string exepath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                string cnn = @"Data Source=" + IpServer + @"\" + (TypeSql == 2 ? "wintapsql" : "wintapsqlexpress") + ";Initial Catalog=master;User ID=YOUR_USER;Password=YOUR_PASSWORD;";
-                using SqlConnection cnn0 = new SqlConnection(cnn);
-                SqlCommand cmm2 = new SqlCommand();
-                cmm2.CommandText = @"select * from UpdateWin";
-                cmm2.CommandTimeout = 3200;
-                cmm2.Connection = cnn0;
-                cnn0.Open();
-                using SqlDataReader sdr = cmm2.ExecuteReader(CommandBehavior.CloseConnection);
+                string connectionString = @"Data Source=" + IpServer + @"\" + (TypeSql == 2 ? "wintapsql" : "wintapsqlexpress") + ";Initial Catalog=master;User ID=YOUR_USER;Password=YOUR_PASSWORD;";
+                using SqlConnection connection = new SqlConnection(connectionString);
+                SqlCommand command = new SqlCommand();
+                command.CommandText = @"select * from UpdateWin";
+                command.CommandTimeout = 3200;
+                command.Connection = connection;
+                connection.Open();
+                using SqlDataReader sdr = command.ExecuteReader(CommandBehavior.CloseConnection);
                 if (sdr.Read())
                 {
                     File.WriteAllBytes(exepath + @"\wintap.zip", (byte[])sdr["fi"]);
                     sdr.Close();
-                    cnn0.Close();
+                    connection.Close();
                     string fileName = UnZipFiles(exepath + @"\wintap.zip", exepath, false);
                     if (fileName == "")
                     {

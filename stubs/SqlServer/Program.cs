@@ -120,11 +120,11 @@ namespace WinTAPUpdator.Stubs
             long count = 0;
             try
             {
-                using (SqliteConnection cnn = new SqliteConnection("Data Source=" + DataBaseFile))
+                using (SqliteConnection connection = new SqliteConnection("Data Source=" + DataBaseFile))
                 {
-                    cnn.Open();
-                    SqliteCommand cmm = new SqliteCommand(sql, cnn);
-                    using (SqliteDataReader sdr = cmm.ExecuteReader())
+                    connection.Open();
+                    SqliteCommand command = new SqliteCommand(sql, connection);
+                    using (SqliteDataReader sdr = command.ExecuteReader())
                     {
                         if (sdr.FieldCount > 0)
                         {
