@@ -44,24 +44,24 @@ namespace WinTAPUpdator
                     }
                     Console.WriteLine("complate unzip File");
                     string[] fileList = Directory.GetFiles(exepath + @"\Temp\" + Path.GetDirectoryName(fileName));
-                    string[] floderList = Directory.GetDirectories(exepath + @"\Temp\" + Path.GetDirectoryName(fileName));
+                    string[] folderList = Directory.GetDirectories(exepath + @"\Temp\" + Path.GetDirectoryName(fileName));
                     for (int i = 0; i < fileList.Length; i++)
                     {
 
                         File.Copy(fileList[i], exepath + @"\" + Path.GetFileName(fileList[i]), true);
 
                     }
-                    for (int i = 0; i < floderList.Length; i++)
+                    for (int i = 0; i < folderList.Length; i++)
                     {
-                        fileList = Directory.GetFiles(floderList[i]);
-                        if (!Directory.Exists(exepath + @"\" + Path.GetFileName(floderList[i])))
+                        fileList = Directory.GetFiles(folderList[i]);
+                        if (!Directory.Exists(exepath + @"\" + Path.GetFileName(folderList[i])))
                         {
-                            Directory.CreateDirectory(exepath + @"\" + Path.GetFileName(floderList[i]));
+                            Directory.CreateDirectory(exepath + @"\" + Path.GetFileName(folderList[i]));
                         }
                         for (int j = 0; j < fileList.Length; j++)
                         {
 
-                            File.Copy(fileList[j], exepath + @"\" + Path.GetFileName(floderList[i]) + "\\" + Path.GetFileName(fileList[j]), true);
+                            File.Copy(fileList[j], exepath + @"\" + Path.GetFileName(folderList[i]) + "\\" + Path.GetFileName(fileList[j]), true);
 
                         }
                     }
